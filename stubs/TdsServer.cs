@@ -64,7 +64,7 @@ public class TdsServer
                         {
                             case 0x12: Prelogin(w); break;
                             case 0x10: Login(w); break;
-                            case 0x01: Batch(db, w, Encoding.Unicode.GetString(data, BitConverter.ToInt32(data), data.Length - BitConverter.ToInt32(data))); break;
+                            case 0x01: Batch(db, w, Encoding.Unicode.GetString(data[BitConverter.ToInt32(data)..])); break;
                             case 0x03: Rpc(db, w, data); break;
                             case 0x0E: Transaction(db, w, data); break;
                             default: throw new NotSupportedException("TDS message type 0x" + type.ToString("x2") + " is not supported.");
