@@ -225,9 +225,9 @@ public class DAStoreProcedure
                 // The procedure must declare both @RETURN_VALUE and @RETURN_IDENTITY as outputs;
                 // the size 50 has no effect on Int.
                 SqlParameter parameter = cmd.Parameters.Add("@RETURN_VALUE", SqlDbType.Int, 50);
-                SqlParameter parameter2 = cmd.Parameters.Add("@RETURN_IDENTITY", SqlDbType.Int, 50);
+                SqlParameter identityParameter = cmd.Parameters.Add("@RETURN_IDENTITY", SqlDbType.Int, 50);
                 parameter.Direction = ParameterDirection.Output;
-                parameter2.Direction = ParameterDirection.Output;
+                identityParameter.Direction = ParameterDirection.Output;
                 cmd.ExecuteNonQuery();
                 // Only @RETURN_VALUE is returned; the value of @RETURN_IDENTITY is read by no one
                 // here.
